@@ -1,0 +1,4 @@
+namespace Brarovo.Integration.Publisher
+{
+    public delegate bool AcceptResponseDelegate(ReceiverResponseHelper sender, PublisherResponse response);
+}

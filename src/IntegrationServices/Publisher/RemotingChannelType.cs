@@ -1,0 +1,7 @@
+namespace Brarovo.Integration.Publisher
+{
+    public enum RemotingChannelType
+    {
+        IPC = 0
+    }
+}

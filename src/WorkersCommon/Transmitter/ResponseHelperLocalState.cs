@@ -1,0 +1,11 @@
+using System;
+
+namespace Brarovo.Integration.Publisher
+{
+	[Serializable]
+	[System.Diagnostics.DebuggerStepThrough]
+	public class ResponseHelperLocalState
+	{
+		public DateTime LastOperationDate { get; set; }
+	}
+}

@@ -1,0 +1,4 @@
+namespace Brarovo.Integration.Publisher {
+	public class ResponsesList : SaveableList<PublisherResponse> {
+	}
+}
