@@ -81,7 +81,7 @@ namespace Brarovo.Integration.Publisher
 
         private string GetLocalUploadingFolderPath()
         {
-            return ParentPublisher.LocalTempFolderAbsolutePath + "ForUploading\\";
+            return ParentPublisher.LocalTempFolderAbsolutePath + "ForUploading" + Path.DirectorySeparatorChar;
         }
 
         private string GetLocalUploadingFilePath()

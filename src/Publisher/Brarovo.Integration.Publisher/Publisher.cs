@@ -6,13 +6,15 @@ using System.Reflection;
 using System.Threading;
 using Brarovo.Framework.Common;
 using Brarovo.Framework.Common.Crypto;
-using Brarovo.Framework.Common.Logging;
+using Brarovo.Framework.Common.Plugin;
 using Brarovo.UI.Common.BackgroundTask;
 
 namespace Brarovo.Integration.Publisher
 {
 	public sealed partial class Publisher : RunnablePlugin, IWorkerState, IPublisher
 	{
+		private static readonly LogWrapper logWrapper = new LogWrapper(typeof(Publisher));
+
 		private readonly object organizationAccessSyncObject = new object();
 	    private readonly AutoResetEvent stoppingEvent = new AutoResetEvent(false);
 
@@ -161,7 +163,7 @@ namespace Brarovo.Integration.Publisher
 		/// </summary>
 		public string TempFolderRelativePath
 		{
-			get { return CurrentOrganizationID + "\\" + ID + "\\"; }
+			get { return CurrentOrganizationID + Path.DirectorySeparatorChar + ID + Path.DirectorySeparatorChar; }
 		}
 
 		/// <summary>
@@ -182,7 +184,7 @@ namespace Brarovo.Integration.Publisher
 
 		internal string GetRemoteRelativeDirPath(ProtocolHelper hlp, string subFolder = "")
 		{
-			return hlp.GetRemoteRelativeDirPath(PublisherSettings.RemoteResource.Address, CurrentOrganizationID + "\\" + subFolder);
+			return hlp.GetRemoteRelativeDirPath(PublisherSettings.RemoteResource.Address, CurrentOrganizationID + Path.DirectorySeparatorChar + subFolder);
 		}
 
 		public string GetLocalStateFilePath(Type localStateType)

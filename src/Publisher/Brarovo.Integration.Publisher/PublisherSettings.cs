@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.IO;
 using System.Xml;
 using Brarovo.Framework.Common;
 using Brarovo.Framework.Common.Crypto;
@@ -9,12 +10,6 @@ using Brarovo.Framework.Xml;
 
 namespace Brarovo.Integration.Publisher
 {
-	public enum PublisherMode
-	{
-		Uploader,
-		Downloader
-	}
-
 	[Serializable]
 	[DebuggerStepThrough]
 	public sealed class PublisherSettings : BasePluginSettings
@@ -40,9 +35,9 @@ namespace Brarovo.Integration.Publisher
 			set
 			{
 				tempFolder = value;
-				if (!tempFolder.EndsWith(@"\"))
+				if (!tempFolder.EndsWith(Path.DirectorySeparatorChar))
 				{
-					tempFolder += @"\";
+					tempFolder += Path.DirectorySeparatorChar;
 				}
 			}
 		}
@@ -94,7 +89,7 @@ namespace Brarovo.Integration.Publisher
 		public override void Load(XmlNode settingsNode)
 		{
 			OrganizationIDs = XmlHelper.GetAttrValue(settingsNode, "organizationIDs", string.Empty);
-			TempFolder = XmlHelper.GetAttrValue(settingsNode, "tempFolder", AppDomain.CurrentDomain.BaseDirectory + "LocalStore\\");
+			TempFolder = XmlHelper.GetAttrValue(settingsNode, "tempFolder", AppDomain.CurrentDomain.BaseDirectory + "LocalStore" + Path.DirectorySeparatorChar);
 			IsCentalOffice = XmlHelper.GetAttrValue<bool>(settingsNode, "centralOffice", false);
             WorkWithCommonDatFiles = XmlHelper.GetAttrValue(settingsNode, "commonDatFiles", false);
 			XmlNode node = settingsNode.SelectSingleNode("remoteResource");

@@ -14,6 +14,10 @@ namespace Brarovo.Integration.Publisher {
 	public class Downloader : WorkerBase {
 		const string INFO_FILE_NAME = "_readme.txt";
 
+		static Downloader() {
+			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+		}
+
 		public Downloader(Publisher publisher)
 			: base(publisher) {
 		}
@@ -59,7 +63,7 @@ namespace Brarovo.Integration.Publisher {
 		/// <summary> Получает путь к каталогу размещениия загруженного файла. </summary>
 		/// <returns> Путь к каталогу. </returns>
 		private string GetLocalDownloadingFolderPath() {
-			return ParentPublisher.LocalTempFolderAbsolutePath + "LastDownloaded\\";
+			return ParentPublisher.LocalTempFolderAbsolutePath + "LastDownloaded" + Path.DirectorySeparatorChar;
 		}
 
 		/// <summary> Выполняется при старте работы. </summary>

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Brarovo.Framework.Common;
 using Brarovo.Framework.Common.Crypto;
-using Brarovo.Framework.Common.Logging;
 
 namespace Brarovo.Integration.Publisher
 {

@@ -7,16 +7,6 @@ using Brarovo.Framework.Xml;
 
 namespace Brarovo.Integration.Publisher
 {
-	public enum IntervalMeasureType
-	{
-		Second,
-		Minute,
-		Hour,
-		Day,
-		Month,
-		Year
-	}
-
 	[Serializable]
 	[DebuggerStepThrough]
 	public sealed class IntervalSettings : IXmlStored

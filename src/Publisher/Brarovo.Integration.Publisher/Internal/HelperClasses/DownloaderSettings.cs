@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.IO;
 using System.Xml;
 using Brarovo.Framework.Common;
 using Brarovo.Framework.Common.Crypto.PropertyGrid;
@@ -25,9 +26,9 @@ namespace Brarovo.Integration.Publisher
 			set
 			{
 				localDir = value;
-				if (!localDir.EndsWith("\\"))
+				if (!localDir.EndsWith(Path.DirectorySeparatorChar))
 				{
-					localDir += "\\";
+					localDir += Path.DirectorySeparatorChar;
 				}
 			}
 		}
