@@ -113,7 +113,7 @@ namespace Brarovo.Integration.Publisher {
             List<FileInfo> locFiles = new List<FileInfo>();
 
             bool result = DoOperation(out error, () => {
-                XmlDocument doc = Propfind(currentDir, "1") ?? throw new DirectoryNotFoundException(currentDir);
+                XmlDocument doc = Propfind(currentDir, "1") ?? throw new DirectoryNotFoundException("Folder not found on the web server: " + currentDir);
                 var ns = new XmlNamespaceManager(doc.NameTable);
                 ns.AddNamespace("d", "DAV:");
                 locFiles = new List<FileInfo>();
