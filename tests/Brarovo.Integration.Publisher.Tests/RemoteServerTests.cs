@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Brarovo.Integration.Publisher.Tests
@@ -36,8 +37,8 @@ namespace Brarovo.Integration.Publisher.Tests
                 File.Delete(rig["out/braratroData_org1.xml"]);
 
                 downloader.Check(Rig.T0.AddMinutes(1));
-                Assert.False(File.Exists(rig["out/braratroData_org1.xml"]));
-                Assert.Single(Directory.GetFiles(Path.Combine(server.Root, "org1"), "rs.*.FileDataProcessor.dat"));
+                Assert.Equal(new[] { "braratroData_org2.xml", "news.dat" }, Directory.GetFiles(rig["out"]).Select(Path.GetFileName).OrderBy(n => n));
+                Assert.Single(Directory.GetFiles(Path.Combine(server.Root, "org1"), "rs.dat.*.FileDataProcessor"));
 
                 uploader.Check(Rig.T0.AddMinutes(1));
                 Assert.Empty(Directory.GetFiles(Path.Combine(server.Root, "org1"), "rs.*"));

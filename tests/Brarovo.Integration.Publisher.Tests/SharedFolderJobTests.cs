@@ -105,7 +105,7 @@ namespace Brarovo.Integration.Publisher.Tests
             Node downloader = rig.Start("downloader");
             downloader.Check(Rig.T0);
             downloader.Check(Rig.T0.AddSeconds(30));
-            Assert.Single(Names(rig["remote/org1"], "rs.*.FileDataProcessor.dat"));
+            Assert.Single(Names(rig["remote/org1"], "rs.dat.*.FileDataProcessor"));
 
             var offered = new List<PublisherResponse>();
             bool accept = false;
