@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.IO.Enumeration;
 using System.Linq;
 using FluentFTP;
