@@ -26,11 +26,16 @@ namespace Brarovo.Integration.Publisher.Tests
             {
                 rig.Write("source/data.xml", "v1");
                 rig.Write("dat/news.dat", "news");
-                Node uploader = rig.Start("uploader", server.Through());
+                Func<string, string> through = server.Through();
+                Func<string, string> underBase = s => through(s).Replace(server.Address, server.Address + "base/").Replace("attemptCount=\"2\"", "attemptCount=\"1\"");
+                rig.Write("server/base/org2/braratroData_org2.xml.rl", string.Empty); // stale locks of an interrupted run
+                Node uploader = rig.Start("uploader", underBase);
                 uploader.Check(Rig.T0);
-                Assert.True(File.Exists(Path.Combine(server.Root, "org2", "braratroData_org2.xml")));
+                Assert.True(File.Exists(Path.Combine(server.Root, "base", "org2", "braratroData_org2.xml")));
+                Assert.False(uploader.Publisher.GetLocalState<WorkerLocalState>().NeedDoOperation);
 
-                Node downloader = rig.Start("downloader", server.Through());
+                rig.Write("server/base/org1/braratroData_org1.xml.wl", string.Empty);
+                Node downloader = rig.Start("downloader", underBase);
                 downloader.Check(Rig.T0);
                 Assert.Equal("v1", File.ReadAllText(rig["out/braratroData_org1.xml"]));
                 Assert.Equal("news", File.ReadAllText(rig["out/news.dat"]));
@@ -38,10 +43,10 @@ namespace Brarovo.Integration.Publisher.Tests
 
                 downloader.Check(Rig.T0.AddMinutes(1));
                 Assert.Equal(new[] { "braratroData_org2.xml", "news.dat" }, Directory.GetFiles(rig["out"]).Select(Path.GetFileName).OrderBy(n => n));
-                Assert.Single(Directory.GetFiles(Path.Combine(server.Root, "org1"), "rs.dat.*.FileDataProcessor"));
+                Assert.Single(Directory.GetFiles(Path.Combine(server.Root, "base", "org1"), "rs.dat.*.FileDataProcessor"));
 
                 uploader.Check(Rig.T0.AddMinutes(1));
-                Assert.Empty(Directory.GetFiles(Path.Combine(server.Root, "org1"), "rs.*"));
+                Assert.Empty(Directory.GetFiles(Path.Combine(server.Root, "base", "org1"), "rs.*"));
             }
         }
 

@@ -86,6 +86,15 @@ namespace Brarovo.Integration.Publisher.Tests
             Assert.Equal(expected, Schedule.NeedProcess(DateTime.Parse("2026-06-01 " + checkingDate), DateTime.Parse("2026-06-01 " + lastOperation)));
         }
 
+        [Fact]
+        public void OperationWithoutIntervalRunsOnceAtItsStart()
+        {
+            var once = new CyclicOperation(new CyclicOperationSettings { StartTime = Rig.T0 });
+
+            Assert.True(once.NeedProcess(Rig.T0, DateTime.MinValue));
+            Assert.False(once.NeedProcess(Rig.T0.AddDays(1), Rig.T0));
+        }
+
         [Theory]
         [InlineData(IntervalMeasureType.Second, "2026-06-15 13:45:28", "2026-06-15 13:45:30")]
         [InlineData(IntervalMeasureType.Minute, "2026-06-15 13:43:00", "2026-06-15 13:45:00")]

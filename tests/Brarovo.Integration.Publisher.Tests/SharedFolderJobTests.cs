@@ -104,15 +104,17 @@ namespace Brarovo.Integration.Publisher.Tests
             uploader.Check(Rig.T0);
             Node downloader = rig.Start("downloader");
             downloader.Check(Rig.T0);
+            Assert.False(((Downloader)downloader.Worker).ResponseTransmitter.IsEmpty);
             downloader.Check(Rig.T0.AddSeconds(30));
+            Assert.True(((Downloader)downloader.Worker).ResponseTransmitter.IsEmpty);
             Assert.Single(Names(rig["remote/org1"], "rs.dat.*.FileDataProcessor"));
 
             var offered = new List<PublisherResponse>();
-            bool accept = false;
+            bool accept = false, fail = false;
             ((Uploader)uploader.Worker).ResponseTransmitter.OnAcceptResponse += (sender, response) =>
             {
                 offered.Add(response);
-                return accept;
+                return fail ? throw new IOException("handler failed") : accept;
             };
             uploader.Check(Rig.T0.AddSeconds(30));
             Assert.Empty(Names(rig["remote/org1"], "rs.*"));
@@ -120,6 +122,9 @@ namespace Brarovo.Integration.Publisher.Tests
             Assert.Equal(ResponseType.PacketProcessedSuccessfully, first.ResponseType);
             Assert.Equal("braratroData_org1.xml", first.ContainerName);
 
+            fail = true;
+            uploader.Check(Rig.T0.AddSeconds(35));
+            fail = false;
             accept = true;
             offered.Clear();
             uploader.Check(Rig.T0.AddSeconds(40));
@@ -139,7 +144,14 @@ namespace Brarovo.Integration.Publisher.Tests
             Assert.False(File.Exists(rig["dat/news.dat"]));
             Assert.Equal(new[] { "news.dat" }, Names(rig["remote/org1/RMS"]));
 
-            rig.Start("downloader").Check(Rig.T0);
+            Directory.CreateDirectory(rig["downloader/org1/1/LastDownloaded/news.dat"]); // the download fails: the file stays on the remote resource
+            Node downloader = rig.Start("downloader");
+            downloader.Check(Rig.T0);
+            Assert.Equal(new[] { "news.dat" }, Names(rig["remote/org1/RMS"]));
+            Assert.False(File.Exists(rig["out/news.dat"]));
+
+            Directory.Delete(rig["downloader/org1/1/LastDownloaded/news.dat"]);
+            downloader.Check(Rig.T0.AddMinutes(1));
             Assert.Equal("news", File.ReadAllText(rig["out/news.dat"]));
             Assert.Empty(Names(rig["remote/org1/RMS"]));
         }

@@ -138,6 +138,7 @@ namespace Brarovo.Integration.Publisher
                 if (FileStateChecker.Checker.FileIsPresent(content, uploadFileLock))
                 {
                     protocol.DeleteFile(uploadFileLock, out error);
+                    content.Remove(FileStateChecker.Checker.GetFile(content, uploadFileLock));
                 }
                 if (FileStateChecker.Checker.FileIsLockForWrite(content, uploadFile))
                 {
@@ -245,7 +246,10 @@ namespace Brarovo.Integration.Publisher
 
             if (!UploadingDataIsPresent())
             {
-                GetUploadingData();
+                if (!GetUploadingData())
+                {
+                    return false;
+                }
             }
             if (!UploadingDataIsPresent())
             {

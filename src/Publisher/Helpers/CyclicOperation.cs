@@ -16,6 +16,9 @@ namespace Brarovo.Integration.Publisher {
 			if (timePoint < settings.StartTime) {
 				return settings.StartTime;
 			}
+			if (settings.IntervalInMin == 0) {
+				return DateTime.MaxValue;
+			}
 			long intervalTicks = TimeSpan.FromMinutes(settings.IntervalInMin).Ticks;
 			long passedIntervals = (timePoint - settings.StartTime).Ticks / intervalTicks;
 			return settings.StartTime.AddTicks((passedIntervals + 1) * intervalTicks);

@@ -135,6 +135,7 @@ namespace Brarovo.Integration.Publisher {
 				localDownloadedFiles.Add(localFileName);
 				if (!hlp.DownloadFile(Path.Combine(remotePath, file.Name), localFileName, out error)) {
 					LOG.ErrorFormat("Download failed: {0}", error);
+					localDownloadedFiles.Remove(localFileName);
 				} else {
 					LOG.Info("Download complete");
 				}
@@ -143,7 +144,7 @@ namespace Brarovo.Integration.Publisher {
 					LOG.ErrorFormat("DeleteFile {0} failed: {1}", lockFile, error);
 				}
 
-				if (!hlp.DeleteFile(file.Name, out error)) {
+				if (localDownloadedFiles.Contains(localFileName) && !hlp.DeleteFile(file.Name, out error)) {
 					LOG.ErrorFormat("DeleteFile {0} failed: {1}", file.Name, error);
 				}
 			}
@@ -188,6 +189,7 @@ namespace Brarovo.Integration.Publisher {
 				}
 				if (FileStateChecker.Checker.FileIsPresent(files, lockFile)) {
 					hlp.DeleteFile(lockFile, out error);
+					files.Remove(FileStateChecker.Checker.GetFile(files, lockFile));
 				}
 				if (FileStateChecker.Checker.FileIsLockForRead(files, remoteFileName)) {
 					throw new BrarovoException(string.Format("File '{0}' is lock for read on remote resource",

@@ -59,7 +59,7 @@ namespace Brarovo.Integration.Publisher {
 			get { return logWrapper.Log; }
 		}
 		public bool IsEmpty {
-			get { return responses != null && 0 < responses.Count; }
+			get { return responses == null || 0 == responses.Count; }
 		}
 		#endregion
 		#region Methods

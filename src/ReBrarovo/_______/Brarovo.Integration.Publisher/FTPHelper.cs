@@ -199,7 +199,7 @@ namespace Brarovo.Integration.Publisher {
 
             Uri uri = GetUriFromUriString(remoteAddress);
             Uri fullPath = new Uri(uri, localRelativeDir);
-            return uri.LocalPath + fullPath.LocalPath;
+            return fullPath.LocalPath;
         }
     }
 

@@ -135,6 +135,7 @@ namespace Brarovo.Integration.Publisher {
                         actionCompleted = OnAcceptResponse(this, response);
                     } catch (Exception e) {
                         LOG.Error($"Accept failed: {e.Message}");
+                        actionCompleted = false;
                     }
                 }
                 //Только если есть гарантия что ответы обработбыли обработаны - удаляем их
