@@ -34,14 +34,14 @@ namespace Brarovo.Integration.Publisher {
 
                 string errorText;
 
-                string localZipfileP = tempFile + ".zip";
+                string localZipFilePath = tempFile + ".zip";
 
-                if (File.Exists(localZipfileP)) {
-                    LOG.Warn("file already exists: " + localZipfileP);
-                    File.Delete(localZipfileP);
+                if (File.Exists(localZipFilePath)) {
+                    LOG.Warn("file already exists: " + localZipFilePath);
+                    File.Delete(localZipFilePath);
                 }
 
-                if (!protocol.DownloadFile(fileInfo.Name, localZipfileP, out errorText)) {
+                if (!protocol.DownloadFile(fileInfo.Name, localZipFilePath, out errorText)) {
                     throw new BrarovoException(errorText);
                 }
 
@@ -50,12 +50,12 @@ namespace Brarovo.Integration.Publisher {
 
                 Directory.SetCurrentDirectory(parentWorker.ParentPublisher.LocalTempFolderAbsolutePath);
 
-                tempFile = ZipHelper.ExtractZipFile(localZipfileP, parentWorker.ParentPublisher.LocalTempFolderAbsolutePath, true)
+                tempFile = ZipHelper.ExtractZipFile(localZipFilePath, parentWorker.ParentPublisher.LocalTempFolderAbsolutePath, true)
                            .First();
 
                 LOG.InfoFormat("Extract to tempFile: {0}, file exist: {1}", tempFile, File.Exists(tempFile));
 
-                File.Delete(localZipfileP);
+                File.Delete(localZipFilePath);
 
                 PublisherResponse response;
                 if (!ObjectStateSaver.LoadObjectState(tempFile, out response)) {

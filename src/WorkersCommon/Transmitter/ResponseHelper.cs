@@ -66,9 +66,9 @@ namespace Brarovo.Integration.Publisher {
 		protected ProtocolHelper InitProtocol() {
 			var hlp = parentWorker.ParentPublisher.InitializeProtocol();
 			string remotePath = parentWorker.ParentPublisher.GetRemoteRelativeDirPath(hlp, "");
-			string remoteFileName;
-			if (!hlp.DirExists(remotePath, out remoteFileName)) {
-				hlp.CreateDir(remotePath, out remoteFileName);
+			string error;
+			if (!hlp.DirExists(remotePath, out error)) {
+				hlp.CreateDir(remotePath, out error);
 			}
 			return hlp;
 		}
