@@ -69,7 +69,7 @@ namespace Brarovo.Integration.Publisher
                     ResourceType = RemoteResourceType.LocalFileSystem;
                     break;
                 default:
-                    throw new Framework.Common.BrarovoException(SettingsXmlConsts.GetInvalidArgumentText("resourceType", resourceTypeStr));
+                    throw new BrarovoException(SettingsXmlConsts.GetInvalidArgumentText("resourceType", resourceTypeStr));
             }
             Address = XmlHelper.GetAttrValue(settingsNode, "address", string.Empty);
             ConnectTimeoutInMs = SettingsHelper.GetNullableAttrValueInt(settingsNode, "connectTimeoutInMs");

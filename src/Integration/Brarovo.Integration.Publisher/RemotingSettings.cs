@@ -41,8 +41,7 @@ namespace Brarovo.Integration.Publisher
 
         public void Save(XmlNode settingsNode)
         {
-            RemotingChannelType channelType = this.ChannelType;
-            if (channelType == RemotingChannelType.IPC)
+            if (this.ChannelType == RemotingChannelType.IPC)
             {
                 XmlHelper.SetAttribute(settingsNode, "channelType", "ipc");
                 XmlNode node = XmlHelper.SetNode(settingsNode, "ipcSettings", null);

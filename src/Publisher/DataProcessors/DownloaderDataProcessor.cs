@@ -65,7 +65,7 @@ namespace Brarovo.Integration.Publisher {
 				return false;
 			}
 			string organizationID;
-			description = GetDescriptionFromMetadata(info.MetadataStr, out organizationID); ;
+			description = GetDescriptionFromMetadata(info.MetadataStr, out organizationID);
 			foreach (string orgID in ParentDownloader.ParentPublisher.OrganizationIDs) {
 				if (string.Compare(organizationID, orgID, true) == 0) {
 					return true;

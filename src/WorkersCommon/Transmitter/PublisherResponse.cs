@@ -44,7 +44,7 @@ namespace Brarovo.Integration.Publisher {
 			StringReader stringReader = new StringReader(SerializedTag);
 			XmlReaderSettings xmlSetting = new XmlReaderSettings() { CheckCharacters = false };
 			T toReturn;
-			using (XmlReader xmlReader = System.Xml.XmlReader.Create(stringReader, xmlSetting)) {
+			using (XmlReader xmlReader = XmlReader.Create(stringReader, xmlSetting)) {
 				ObjectStateSaver.LoadObjectState(xmlReader, typeof(T), out toReturn);
 			}
 
